@@ -39,7 +39,7 @@ public sealed class OrdersView : ViewBase
         grid.Columns.Add(BadgeCol("Status", nameof(Order.StatusLabel), nameof(Order.StatusColor), 120));
         grid.Columns.Add(Col("LKW", nameof(Order.Plate), 120));
         grid.Columns.Add(Col("Art", nameof(Order.TypeLabel), 95));
-        grid.Columns.Add(Col("Kunde / Ziel", nameof(Order.TargetText), double.NaN, fill: true));
+        grid.Columns.Add(Col("Kunde / Ziel", nameof(Order.TargetText), double.NaN, star: true));
         grid.Columns.Add(Col("Zeitfenster", nameof(Order.TimeText), 110));
         grid.Columns.Add(Col("📎", nameof(Order.ImageText), 40));
         grid.Columns.Add(Col("Angelegt", nameof(Order.CreatedText), 135));
