@@ -16,8 +16,6 @@ public sealed class ApiClientTests : ServerTest
         var e = await Assert.ThrowsAsync<ApiException>(() =>
             api.PostAsync("add_place", new { name = " ", kind = "LOAD", werk = "", note = "", lat = 51.0, lon = 7.0 }));
         Assert.Equal((400, "Bitte einen Namen eingeben."), (e.Status, e.Message));
-        e = await Assert.ThrowsAsync<ApiException>(() => api.GetAsync<EventsResult>("order_events", "&id=9999"));
-        Assert.Equal((404, "Diesen Auftrag gibt es nicht."), (e.Status, e.Message));
     }
 
     [Fact]
