@@ -41,8 +41,6 @@ public sealed class StubServer : IAsyncDisposable
     private sealed class Account : UserInfo
     {
         public string Password { get; set; } = "";
-        public string Invite { get; set; } = "";
-        public long InviteUntil { get; set; }
     }
 
     private sealed class SeedTruck : Truck { public List<double[]> Route { get; set; } = new(); }
@@ -461,7 +459,7 @@ public sealed class StubServer : IAsyncDisposable
             {
                 var u = Colleague(me, b);
                 CheckPassword(S(b, "password"));
-                (u.Password, u.Status, u.Invite) = (S(b, "password"), "active", "");
+                (u.Password, u.Status) = (S(b, "password"), "active");
                 return new { ok = true };
             }
             case "resend_invite":
@@ -621,12 +619,10 @@ public sealed class StubServer : IAsyncDisposable
         return u;
     }
 
-    /// <summary>Neuer Einladungslink (7 Tage), mit E-Mail-Adresse auch per Mail.</summary>
+    /// <summary>Neuer Einladungslink, mit E-Mail-Adresse auch per Mail.</summary>
     private string Invite(Account u)
     {
-        u.Invite = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-        u.InviteUntil = Fmt.Now + 7 * 86400;
-        var link = Site + "dispo/einladung.php?t=" + u.Invite;
+        var link = Site + "dispo/einladung.php?t=" + Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
         if (u.Email != "") Mail(u.Email, "Einladung – Galravan", $"Einladung zur Disponenten-Seite von {company.Company}: {link}");
         return link;
     }
