@@ -274,7 +274,7 @@ public sealed class StubServer : IAsyncDisposable
                 };
             }
             case "links":
-                return new LinksResult { Links = links };
+                return new LinksResult { Links = links.Select(LinkView).ToList() };
             case "users":
                 return new UsersResult { CanManage = me.IsOwner, Users = users.Select(u => Public(u, u == me)).ToList() };
             case "track":
@@ -531,6 +531,14 @@ public sealed class StubServer : IAsyncDisposable
         o.TrackReason = TrackReason(job);
         o.TrackValid = o.TrackReason == "" && o.TrackUrl != "";
         return o;
+    }
+
+    private static LinkInfo LinkView(LinkInfo stored)
+    {
+        var l = Clone<LinkInfo>(stored);
+        l.StatusLabel = l.Status switch
+        { "active" => "verbunden", "pending" => "wartet auf Bestätigung", "declined" => "abgelehnt", _ => l.Status };
+        return l;
     }
 
     /// <summary>Warum der Kunden-Link nicht (mehr) gilt; leer = gültig.</summary>
