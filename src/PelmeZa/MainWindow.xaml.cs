@@ -78,6 +78,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             timer.Stop();
+            updateTimer.Stop();
             if (tray != null) { tray.Visible = false; tray.Dispose(); }
         };
     }

@@ -22,6 +22,8 @@ public sealed class TripsView : ViewBase
     private readonly WrapPanel tiles = new() { Margin = new Thickness(0, 12, 0, 0) };
     private readonly StackPanel today = new();
     private TrackResult? last;
+    private string lastFile = "";
+    private int loads;
 
     public TripsView(DataStore store) : base(store)
     {
@@ -92,18 +94,23 @@ public sealed class TripsView : ViewBase
         string mode = (range.SelectedItem as ComboBoxItem)?.Tag as string ?? "today";
         string q = "&plate=" + Uri.EscapeDataString(plate);
         string label;
+        var date = DateTime.Today;
         switch (mode)
         {
-            case "yesterday": q += "&day=" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"); label = "gestern"; break;
+            case "yesterday": date = date.AddDays(-1); q += "&day=" + date.ToString("yyyy-MM-dd"); label = "gestern"; break;
             case "h24":  q += "&hours=24";  label = "24 Stunden"; break;
             case "h72":  q += "&hours=72";  label = "3 Tage"; break;
             case "h168": q += "&hours=168"; label = "7 Tage"; break;
-            case "day":  { var d = day.SelectedDate ?? DateTime.Today; q += "&day=" + d.ToString("yyyy-MM-dd"); label = d.ToString("dd.MM.yyyy"); break; }
+            case "day":  { date = day.SelectedDate ?? DateTime.Today; q += "&day=" + date.ToString("yyyy-MM-dd"); label = date.ToString("dd.MM.yyyy"); break; }
             default:     q += "&day=" + DateTime.Today.ToString("yyyy-MM-dd"); label = "heute"; break;
         }
+        int load = ++loads; // nur die Antwort der letzten Auswahl zählt
         try
         {
-            last = await Api.GetAsync<TrackResult>("track", q);
+            var res = await Api.GetAsync<TrackResult>("track", q);
+            if (load != loads) return;
+            last = res;
+            lastFile = $"Fahrt_{plate}_{date:yyyy-MM-dd}.csv".Replace(' ', '_');
             map.SetTrack(last.Points, fit: last.Points.Count > 1);
             tiles.Children.Clear();
             tiles.Children.Add(Small(Fmt.Km(last.Km), "Strecke " + label));
@@ -114,6 +121,9 @@ public sealed class TripsView : ViewBase
         }
         catch (ApiException e)
         {
+            if (load != loads) return;
+            last = null;
+            map.SetTrack(Array.Empty<double[]>(), false);
             tiles.Children.Clear();
             tiles.Children.Add(new TextBlock { Text = e.Message, Foreground = Ui.Res("Bad") });
         }
@@ -132,7 +142,7 @@ public sealed class TripsView : ViewBase
         if (last == null || last.Points.Count == 0) { Ui.Info("Kein Fahrtverlauf zum Speichern."); return; }
         var dlg = new SaveFileDialog
         {
-            FileName = $"Fahrt_{vehicle.SelectedItem}_{DateTime.Today:yyyy-MM-dd}.csv".Replace(' ', '_'),
+            FileName = lastFile,
             Filter = "CSV (Excel)|*.csv",
         };
         if (dlg.ShowDialog() != true) return;
@@ -141,6 +151,7 @@ public sealed class TripsView : ViewBase
         var lines = new List<string> { "Zeit;Breite;Länge;km/h" };
         foreach (var p in last.Points) // p = [lng, lat, speed, t]
             lines.Add($"{Fmt.Local((long)p[3]):dd.MM.yyyy HH:mm:ss};{p[1].ToString("0.000000", ci)};{p[0].ToString("0.000000", ci)};{(int)p[2]}");
-        File.WriteAllLines(dlg.FileName, lines, new UTF8Encoding(true));
+        try { File.WriteAllLines(dlg.FileName, lines, new UTF8Encoding(true)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Ui.Error("Die Datei konnte nicht gespeichert werden: " + e.Message); }
     }
 }

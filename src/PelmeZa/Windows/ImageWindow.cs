@@ -20,6 +20,8 @@ public sealed class ImageWindow : Window
         byte[]? data;
         try { data = await store.Api.GetImageAsync(o.Id); }
         catch (ApiException ex) { Ui.Error(ex.Message); return; }
+        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException)
+        { Ui.Error("Bild konnte nicht geladen werden – keine Verbindung zum Server."); return; }
         var bmp = data == null ? null : Load(data);
         if (bmp == null) { Ui.Info("Zu diesem Auftrag gibt es kein Bild."); return; }
         new ImageWindow(o, data!, bmp).Show();
@@ -64,7 +66,7 @@ public sealed class ImageWindow : Window
         };
         if (dlg.ShowDialog(this) != true) return;
         try { File.WriteAllBytes(dlg.FileName, bytes); }
-        catch (IOException e) { Ui.Error("Das Bild konnte nicht gespeichert werden: " + e.Message); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Ui.Error("Das Bild konnte nicht gespeichert werden: " + e.Message); }
     }
 
     private void Print()

@@ -148,11 +148,12 @@ public sealed class LiveView : ViewBase
         try
         {
             var res = await Api.GetAsync<TrackResult>("track", $"&plate={Uri.EscapeDataString(plate)}&hours={h}");
+            if (selected != plate || hours.SelectedItem as int? != h) return; // Auswahl hat sich inzwischen geändert
             map.SetTrack(res.Points, res.Points.Count > 1);
             trackInfo.Text = res.Points.Count > 1
                 ? $"{plate}: {Fmt.Km(res.Km)} · {Fmt.Minutes(res.DriveMin)} Fahrzeit in {h} h"
                 : $"{plate}: kein Verlauf in den letzten {h} Stunden.";
         }
-        catch (ApiException e) { trackInfo.Text = e.Message; }
+        catch (ApiException e) { if (selected == plate && hours.SelectedItem as int? == h) trackInfo.Text = e.Message; }
     }
 }

@@ -22,6 +22,7 @@ public sealed class OrdersView : ViewBase
     readonly TextBlock count = new() { Style = Ui.St("DimText"), VerticalAlignment = VerticalAlignment.Center };
     List<Order> all = new();
     bool loading;
+    bool reload;
     readonly WrapPanel actions;
     readonly Button editBtn;
     readonly Button histBtn;
@@ -117,7 +118,7 @@ public sealed class OrdersView : ViewBase
 
     async Task LoadAsync()
     {
-        if (loading) return;
+        if (loading) { reload = true; return; } // Filter während des Ladens geändert → danach neu laden
         loading = true;
         try
         {
@@ -131,6 +132,7 @@ public sealed class OrdersView : ViewBase
         }
         catch (ApiException ex) { count.Text = ex.Message; }
         finally { loading = false; }
+        if (reload) { reload = false; await LoadAsync(); }
     }
 
     void Render()
