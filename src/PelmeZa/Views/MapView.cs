@@ -70,7 +70,7 @@ public sealed class MapView : Grid
             WebAssets.Dir, CoreWebView2HostResourceAccessKind.Allow);
 
         web.Source = new Uri("https://karte.galravan.local/map.html?style=" +
-                             Uri.EscapeDataString("https://tiles.openfreemap.org/styles/liberty"));
+                             Uri.EscapeDataString(Config.MapStyle));
     }
 
     private void OnMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
