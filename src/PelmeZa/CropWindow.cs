@@ -73,12 +73,12 @@ public sealed class CropWindow : Window
         });
         p.Children.Add(new Border { Child = canvas, HorizontalAlignment = HorizontalAlignment.Center,
                                     BorderBrush = (Brush)Application.Current.Resources["Line"], BorderThickness = new Thickness(1) });
-        var ok1 = new Button { Content = "Übernehmen", IsDefault = true };
-        ok1.Click += (s, e) => { result = r; ok = true; DialogResult = true; };
+        var apply = new Button { Content = "Übernehmen", IsDefault = true };
+        apply.Click += (s, e) => { result = r; ok = true; DialogResult = true; };
         var full = new Button { Content = aspect > 0 ? "Größter Ausschnitt" : "Ganzes Bild", Style = Ui.St("Sec") };
         full.Click += (s, e) => { r = Full(); Draw(); };
         var cancel = new Button { Content = "Abbrechen", Style = Ui.St("Sec"), IsCancel = true };
-        p.Children.Add(Ui.Row(new Thickness(0, 14, 0, 0), ok1, full, cancel));
+        p.Children.Add(Ui.Row(new Thickness(0, 14, 0, 0), apply, full, cancel));
         Content = p;
 
         r = Full(); Draw();
@@ -116,9 +116,9 @@ public sealed class CropWindow : Window
     private void Draw()
     {
         double x = r.X * scale, y = r.Y * scale, w = r.Width * scale, h = r.Height * scale;
-        double cw = canvas.Width, ch2 = canvas.Height;
+        double cw = canvas.Width, ch = canvas.Height;
         Place(shT, 0, 0, cw, y);
-        Place(shB, 0, y + h, cw, ch2 - y - h);
+        Place(shB, 0, y + h, cw, ch - y - h);
         Place(shL, 0, y, x, h);
         Place(shR, x + w, y, cw - x - w, h);
         Place(frame, x, y, w, h);

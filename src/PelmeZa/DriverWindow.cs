@@ -166,9 +166,9 @@ public sealed class DriverWindow : Window
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
         row.ColumnDefinitions.Add(new ColumnDefinition());
         row.Children.Add(new TextBlock { Text = k, Style = Ui.St("DimText") });
-        var a = new TextBlock { Text = v };
-        Grid.SetColumn(a, 1);
-        row.Children.Add(a);
+        var value = new TextBlock { Text = v };
+        Grid.SetColumn(value, 1);
+        row.Children.Add(value);
         info.Children.Add(row);
     }
 }

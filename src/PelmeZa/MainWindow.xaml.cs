@@ -134,8 +134,8 @@ public partial class MainWindow : Window
 
     void OnOrderStatusChanged(Order o, string old)
     {
-        var obj = o.Customer != "" ? o.Customer : o.City != "" ? o.City : o.Reference;
-        var text = $"{o.Plate}: {obj} – {Fmt.StatusLabel(o.Status)}";
+        var what = o.Customer != "" ? o.Customer : o.City != "" ? o.City : o.Reference;
+        var text = $"{o.Plate}: {what} – {Fmt.StatusLabel(o.Status)}";
         bool warn = o.Status is "abgelehnt" or "problem";
         Notify(warn ? "⚠ Auftrag " + Fmt.StatusLabel(o.Status) : "Auftrag " + Fmt.StatusLabel(o.Status),
                text, warn);

@@ -231,12 +231,12 @@ namespace PelmeZa
 
             var send = new Button { Content = existing == null ? "An die Galravan-App senden" : "Änderungen speichern", IsDefault = true };
             send.Click += async (_, _) => { send.IsEnabled = false; await SaveAsync(); send.IsEnabled = true; };
-            var ask = new Button { Content = "Zusätzlich per WhatsApp", Style = Ui.St("Sec") };
-            ask.Click += (_, _) => OpenWhatsApp();
-            var asl = new Button { Content = "Abbrechen", Style = Ui.St("Sec"), IsCancel = true };
-            asl.Click += (_, _) => Close();
+            var whatsApp = new Button { Content = "Zusätzlich per WhatsApp", Style = Ui.St("Sec") };
+            whatsApp.Click += (_, _) => OpenWhatsApp();
+            var cancel = new Button { Content = "Abbrechen", Style = Ui.St("Sec"), IsCancel = true };
+            cancel.Click += (_, _) => Close();
 
-            var buttons = Ui.Row(new Thickness(22, 10, 22, 14), send, ask, asl);
+            var buttons = Ui.Row(new Thickness(22, 10, 22, 14), send, whatsApp, cancel);
             var root = new DockPanel();
             DockPanel.SetDock(buttons, System.Windows.Controls.Dock.Bottom);
             root.Children.Add(buttons);

@@ -74,13 +74,13 @@ public static class FleetBanner
         var spots = live.Take(Math.Max(0, max)).ToList();
         int over = live.Count - spots.Count;
         // Je Fahrzeug 300 breit; bei +X bleibt vorne ein Streifen für die Zahl frei.
-        const double LIM = 300;
+        const double TruckWidth = 300;
         double lead = over > 0 ? 90 : 0;
         var fleetName = ShortName(company);
 
         var canvas = new Canvas
         {
-            Width = Math.Max(1, spots.Count * LIM + lead + 20),
+            Width = Math.Max(1, spots.Count * TruckWidth + lead + 20),
             Height = 170,
         };
 
@@ -96,7 +96,7 @@ public static class FleetBanner
             canvas.Children.Add(tag);
         }
         for (int i = 0; i < spots.Count; i++)
-            canvas.Children.Add(DrawTruck(lead + i * LIM, spots[i], i, fleetName, logo));
+            canvas.Children.Add(DrawTruck(lead + i * TruckWidth, spots[i], i, fleetName, logo));
         return canvas;
     }
 
@@ -141,20 +141,20 @@ public static class FleetBanner
         // Kabine: Logo auf weißer Fläche (160 × 30), sonst der Fuhrparkname.
         if (logo is not null)
         {
-            const double W = 160, Hh = 30;
+            const double W = 160, H = 30;
             var panel = new System.Windows.Shapes.Rectangle
             {
-                Width = W, Height = Hh, RadiusX = 3, RadiusY = 3, Fill = Brushes.White,
+                Width = W, Height = H, RadiusX = 3, RadiusY = 3, Fill = Brushes.White,
             };
             Canvas.SetLeft(panel, 9);
             Canvas.SetTop(panel, -88);
             g.Children.Add(panel);
             var img = new Image
             {
-                Source = logo, Width = W - 4, Height = Hh - 2, Stretch = Stretch.Uniform,
+                Source = logo, Width = W - 4, Height = H - 2, Stretch = Stretch.Uniform,
             };
             Canvas.SetLeft(img, 9 + (W - img.Width) / 2);
-            Canvas.SetTop(img, -88 + (Hh - img.Height) / 2);
+            Canvas.SetTop(img, -88 + (H - img.Height) / 2);
             g.Children.Add(img);
         }
         else
@@ -162,7 +162,7 @@ public static class FleetBanner
             var fleet = new TextBlock
             {
                 Text = name, FontSize = 18, FontWeight = FontWeights.ExtraBold,
-                Foreground = B(i % 4 == 0 || i % 4 == 3 ? "#1F5AA6" : "#FFFFFF"),
+                Foreground = B(c == 0 || c == 3 ? "#1F5AA6" : "#FFFFFF"),
                 TextAlignment = TextAlignment.Center,
             };
             var fv = new Viewbox { Width = 164, Height = 26, Stretch = Stretch.Uniform,

@@ -144,8 +144,8 @@ public sealed class OrdersView : ViewBase
             .ToLowerInvariant().Contains(s)).ToList();
         grid.ItemsSource = shown;
         count.Text = $"{shown.Count} Aufträge";
-        var o2 = shown.FirstOrDefault(o => o.Id == keep);
-        if (o2 != null) grid.SelectedItem = o2;
+        var selected = shown.FirstOrDefault(o => o.Id == keep);
+        if (selected != null) grid.SelectedItem = selected;
         UpdateButtons();
     }
 
