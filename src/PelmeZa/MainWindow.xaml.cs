@@ -240,8 +240,7 @@ public partial class MainWindow : Window
     {
         if (FleetBox == null) return;
         double s = 44.0 / 68.0;
-        double fixedW = 248;
-        fixedW += (logo != null ? 230 : 0) + Math.Min(420, CompanyText.ActualWidth) + 40;
+        double fixedW = 248 + (logo != null ? 230 : 0) + Math.Min(420, CompanyText.ActualWidth) + 40;
         int n = (int)Math.Clamp(Math.Floor((ActualWidth - fixedW) / (300 * s)), 0, 5);
         FleetBox.Child = FleetBanner.Build(Store.Trucks, Store.Info.Company, logo, n);
     }

@@ -76,8 +76,7 @@ public sealed class DocsView : ViewBase
                 Style = Ui.St("Card"), Width = 254, Margin = new Thickness(0, 0, 14, 14),
                 Padding = new Thickness(16), Cursor = Cursors.Hand, Child = box
             };
-            var order = o;
-            tile.MouseLeftButtonUp += async (_, _) => await ImageWindow.OpenAsync(Store, order);
+            tile.MouseLeftButtonUp += async (_, _) => await ImageWindow.OpenAsync(Store, o);
             grid.Children.Add(tile);
             _ = LoadThumb(img, o.Id, my);
         }

@@ -126,9 +126,8 @@ public sealed class LiveView : ViewBase
                 Cursor = Cursors.Hand,
                 Background = t.Plate == selected ? Ui.Res("BrandLight") : Brushes.Transparent,
             };
-            string p = t.Plate;
-            item.MouseLeftButtonUp += async (s, e) => await Select(p);
-            item.MouseRightButtonUp += (s, e) => DriverWindow.Open(Store, p);
+            item.MouseLeftButtonUp += async (s, e) => await Select(t.Plate);
+            item.MouseRightButtonUp += (s, e) => DriverWindow.Open(Store, t.Plate);
             item.ToolTip = "Klick: auf der Karte zeigen + Verlauf · Rechtsklick: Details";
             list.Children.Add(item);
         }

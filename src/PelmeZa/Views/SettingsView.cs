@@ -282,7 +282,7 @@ public sealed class SettingsView : ViewBase
             ? $"Zurzeit läuft die kostenlose Beta ({d.BetaLabel}) – die Fahrer-Apps brauchen noch keine Lizenz."
             : d.LicenseKey != "" ? $"Aktiv: {d.LicenseKey}{(d.LicenseSource != "" ? " (" + d.LicenseSource + ")" : "")}" : "";
         tokenText.Text = d.AppTokenDisplay;
-        bool owner = d.User.Role == "owner";
+        bool owner = d.User.IsOwner;
         renewBtn.IsEnabled = owner;
         meText.Text = $"Angemeldet als {(d.User.Name != "" ? d.User.Name : d.User.Email)} "
             + $"({(owner ? "Inhaber" : "Disponent")}).";

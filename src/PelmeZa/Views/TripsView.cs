@@ -80,8 +80,7 @@ public sealed class TripsView : ViewBase
             sp.Children.Add(new TextBlock { Text = t.Plate + (t.Driver != "" ? " · " + t.Driver : ""), FontWeight = FontWeights.SemiBold });
             sp.Children.Add(new TextBlock { Text = t.KmText + " · " + t.DriveText, Foreground = Ui.Res("Dim"), FontSize = 12.5 });
             b.Child = sp;
-            string plate = t.Plate;
-            b.MouseLeftButtonUp += (_, _) => { vehicle.SelectedItem = plate; range.SelectedIndex = 0; };
+            b.MouseLeftButtonUp += (_, _) => { vehicle.SelectedItem = t.Plate; range.SelectedIndex = 0; };
             today.Children.Add(b);
         }
         if (Store.Trucks.Count == 0) today.Children.Add(new TextBlock { Text = "Noch keine Fahrten.", Style = Ui.St("DimText") });
