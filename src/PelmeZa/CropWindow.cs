@@ -209,7 +209,7 @@ public sealed class CropWindow : Window
 
     // ----- Zuschneiden -------------------------------------------------------
     // Liest ein Bild aus den Bytes (null bei leerer Eingabe oder Fehler).
-    public static BitmapSource Load(byte[] bytes)
+    public static BitmapSource? Load(byte[]? bytes)
     {
         if (bytes == null || bytes.Length == 0) return null;
         try
@@ -226,7 +226,7 @@ public sealed class CropWindow : Window
     // Öffnet das Fenster und liefert die Bytes des zurechtgeschnittenen Bildes (null bei Abbruch/Fehler).
     // Fotos (aspect > 0): nach dem Schnitt auf outW Breite (Seitenverhältnis bleibt). Logo (aspect == 0):
     // freies Rechteck, nur verkleinert, solange es breiter als maxW oder höher als maxH ist.
-    public static byte[] Run(Window owner, byte[] bytes, string title, double aspect, int outW, int maxW, int maxH, bool jpeg, int maxBytes = 0)
+    public static byte[]? Run(Window owner, byte[] bytes, string title, double aspect, int outW, int maxW, int maxH, bool jpeg, int maxBytes = 0)
     {
         var src = Load(bytes);
         if (src == null) { Ui.Error("Das Bild konnte nicht gelesen werden. Bitte ein JPG-, PNG- oder WebP-Bild nehmen."); return null; }

@@ -19,7 +19,7 @@ namespace PelmeZa.Views;
 public static class FleetBanner
 {
     private static Brush B(string hex) =>
-        (Brush)new BrushConverter().ConvertFromString(hex);
+        (Brush)new BrushConverter().ConvertFromString(hex)!;
 
     /// <summary>Firmenname ohne Rechtsform, in Großbuchstaben; es werden ganze
     /// Wörter übernommen, solange 16 Zeichen nicht überschritten werden.</summary>
